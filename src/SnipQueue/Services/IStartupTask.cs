@@ -1,0 +1,10 @@
+using Windows.ApplicationModel;
+
+namespace SnipQueue.Services;
+
+internal interface IStartupTask
+{
+    StartupTaskState State { get; }
+    Task<StartupTaskState> RequestEnableAsync();
+    void Disable();
+}

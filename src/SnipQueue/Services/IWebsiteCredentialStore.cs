@@ -1,0 +1,7 @@
+namespace SnipQueue.Services;
+internal interface IWebsiteCredentialStore
+{
+    WebsiteCredentials? Load();
+    void Save(WebsiteCredentials credentials);
+    void Clear();
+}

@@ -1,0 +1,3 @@
+namespace SnipQueue.Services;
+
+internal enum FilenameFormat { Default, YearMonthDay, DayMonthYear, MonthDayYear, Custom }

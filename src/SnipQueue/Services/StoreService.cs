@@ -1,0 +1,5 @@
+using Windows.Services.Store;
+
+namespace SnipQueue.Services;
+
+internal readonly record struct StoreEntitlement(bool Active, bool Trial, DateTimeOffset Expires);
