@@ -127,7 +127,7 @@ public partial class App : System.Windows.Application
             };
             capture.SelectionStarted += panel.Hide;
             capture.Ended += panel.Hide;
-            queue.Items.CollectionChanged += (_, _) => { capture.RefreshCount(); panel.ClearProblem(); };
+            ((System.Collections.Specialized.INotifyCollectionChanged)queue.Items).CollectionChanged += (_, _) => { capture.RefreshCount(); panel.ClearProblem(); };
             capture.SettingsRequested += ShowSettings;
             panel.PasteRequested += async () =>
             {

@@ -40,7 +40,7 @@ public partial class QueueWindow : Window
         InitializeComponent();
         Snips.ItemsSource = queue.Items;
         PreviewKeyDown += (_, e) => { if (e.Key == Key.Escape) { e.Handled = true; Hide(); } };
-        queue.Items.CollectionChanged += (_, _) => UpdateCount();
+        ((System.Collections.Specialized.INotifyCollectionChanged)queue.Items).CollectionChanged += (_, _) => UpdateCount();
         ShowInTaskbar = false;
         Closing += (_, e) => { if (!exiting) { e.Cancel = true; Hide(); } };
         dragScroll.Tick += (_, _) =>

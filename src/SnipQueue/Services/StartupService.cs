@@ -22,7 +22,7 @@ internal sealed class StartupService
         this.executable = executable ?? Environment.ProcessPath ?? throw new InvalidOperationException("Cannot locate SnipQueue.");
         this.keyPath = keyPath;
         this.isPackaged = isPackaged ?? (() => IsPackaged);
-        this.getTask = getTask ?? (static async () => new WindowsStartupTask(await Windows.ApplicationModel.StartupTask.GetAsync(TaskId)));
+        this.getTask = getTask ?? (static async () => new WindowsStartupTask(await global::Windows.ApplicationModel.StartupTask.GetAsync(TaskId)));
     }
 
     internal string Command => $"\"{executable}\" --startup";
@@ -83,7 +83,7 @@ internal sealed class StartupService
         catch (Exception) { return false; }
     }
 
-    private sealed class WindowsStartupTask(Windows.ApplicationModel.StartupTask task) : IStartupTask
+    private sealed class WindowsStartupTask(global::Windows.ApplicationModel.StartupTask task) : IStartupTask
     {
         public StartupTaskState State => task.State;
         public async Task<StartupTaskState> RequestEnableAsync() => await task.RequestEnableAsync();

@@ -1,0 +1,5 @@
+namespace SnipQueue.Services;
+internal interface IWebsiteLicenseApi
+{
+    Task<WebsiteResult> SendAsync(string action, string key, string device);
+}

@@ -1,0 +1,5 @@
+namespace SnipQueue.Services;
+internal interface IWebsiteTrialApi : IDisposable
+{
+    Task<TrialResult> SendAsync(bool start);
+}
