@@ -42,7 +42,7 @@ internal sealed class CaptureService : IDisposable
             overlay.DragStarted += StartDrag;
             overlay.DragMoved += MoveDrag;
             overlay.DragFinished += FinishDrag;
-            overlay.CaptureLost += DropSelection;
+            overlay.CaptureLost += () => { if (dragOverlay is not null) DropSelection(); };
             overlays.Add(overlay);
             overlay.Show();
         }
@@ -99,15 +99,15 @@ internal sealed class CaptureService : IDisposable
     {
         if (dragOverlay is null) return;
         MoveDrag();
+        var area = selection;
         var overlay = dragOverlay;
         dragOverlay = null;
         overlay.ReleaseMouseCapture();
-        if (selection.Width <= 0 || selection.Height <= 0)
+        if (area.Width <= 0 || area.Height <= 0)
         {
             DropSelection();
             return;
         }
-        var area = selection;
         CloseOverlays();
         // The dim, the outline and the toolbar stay out of the copy: let the screen repaint without them.
         Toolbar?.Hide();
