@@ -33,8 +33,9 @@ sealed class FakeTrialApi : IWebsiteTrialApi
 {
     public TrialResult Next { get; set; } = new("active", TimeSpan.FromDays(3));
     public List<bool> Calls { get; } = [];
+    public bool Disposed { get; private set; }
     public Task<TrialResult> SendAsync(bool start) { Calls.Add(start); return Task.FromResult(Next); }
-    public void Dispose() { }
+    public void Dispose() => Disposed = true;
 }
 
 sealed class FakeIdentity(bool exists = true) : ITrialIdentity
@@ -50,10 +51,12 @@ sealed class FakeStoreSource : IStoreLicenseSource
 {
     public Func<StoreEntitlement> Read { get; set; } = () => default;
     public Func<StorePurchaseStatus> Buy { get; set; } = () => StorePurchaseStatus.NotPurchased;
-    public event Action? Invalidated { add { } remove { } }
+    public event Action? Invalidated;
     public Task<StoreEntitlement> ReadAsync() => Task.FromResult(Read());
     public Task<StorePurchaseStatus> BuyAsync() => Task.FromResult(Buy());
-    public void Dispose() { }
+    public bool Disposed { get; private set; }
+    public void Raise() => Invalidated?.Invoke();
+    public void Dispose() => Disposed = true;
 }
 
 sealed class FakeStartupTask(StartupTaskState state, StartupTaskState granted = StartupTaskState.Enabled) : IStartupTask

@@ -48,6 +48,19 @@ public sealed class StoreLicenseServiceTests
         Assert.Equal("Could not verify your license. Connect to Microsoft Store and try again.", service.Error);
     }
 
+    [Fact]
+    public void StoreChange_IsForwardedUntilDisposed()
+    {
+        var service = Service();
+        var raised = 0;
+        service.Invalidated += () => raised++;
+        source.Raise();
+        service.Dispose();
+        source.Raise();
+        Assert.Equal(1, raised);
+        Assert.True(source.Disposed);
+    }
+
     [Theory]
     [InlineData(StorePurchaseStatus.NotPurchased, true, "Purchase cancelled.")]
     [InlineData(StorePurchaseStatus.NetworkError, true, "Microsoft Store could not complete the purchase. Please try again.")]
