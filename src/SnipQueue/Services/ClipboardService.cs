@@ -17,13 +17,13 @@ internal sealed class ClipboardService(TemporaryFileManager files)
         var options = new OutputSettings().Load();
         var folder = files.CreateFolder();
         var now = DateTime.Now;
-        var paths = new StringCollection();
-        foreach (var item in items)
-            paths.Add(Path.Combine(folder, options.BaseFilename(item.Position, now) + (options.Jpeg ? ".jpg" : ".png")));
+        var names = items.Select(item => Path.Combine(folder, options.BaseFilename(item.Position, now) + (options.Jpeg ? ".jpg" : ".png"))).ToArray();
         await Task.Run(() =>
         {
-            for (var index = 0; index < items.Length; index++) Save(items[index].Image, options, paths[index]!);
+            for (var index = 0; index < items.Length; index++) Save(items[index].Image, options, names[index]);
         });
+        var paths = new StringCollection();
+        paths.AddRange(names);
         for (var attempt = 1; ; attempt++)
         {
             try
