@@ -163,7 +163,7 @@ public partial class App : System.Windows.Application
             };
             hotkeys.BulkPastePressed += async target =>
             {
-                var restoreFocus = capture.IsActive;
+                var restoreFocus = capture.IsActive || capture.Toolbar?.IsActive == true || panel.IsActive;
                 if (restoreFocus) capture.Stop();
                 await BulkPaste(restoreFocus ? foreground.LastExternal : target, restoreFocus);
             };
