@@ -289,6 +289,7 @@ public partial class App : System.Windows.Application
     {
         Trace.WriteLine(message);
         panel?.ShowProblem(message);
+        if (panel?.IsVisible == false) panel.ShowQueue(false);
     }
 
     void StartNewSession()
