@@ -37,7 +37,7 @@ internal sealed class CaptureToolbar:Window
     internal CaptureToolbar()
     {
         trialCounter=new Button{Name="TrialCounter",FontSize=11,Padding=new Thickness(2,0,2,0),Margin=new Thickness(10,0,0,0),HorizontalAlignment=System.Windows.HorizontalAlignment.Left,Visibility=Visibility.Collapsed,ToolTip="Manage trial or activate a paid licence"};count=new TextBlock{Width=145,TextTrimming=TextTrimming.CharacterEllipsis,Foreground=UiTheme.Brush("TextBrush"),VerticalAlignment=VerticalAlignment.Center,Margin=new Thickness(12,0,16,0)};
-        emptyTrial=new Button{Name="TrialCounter",FontSize=11,Padding=new Thickness(2,0,2,0),Margin=new Thickness(0),Foreground=UiTheme.Brush("MutedBrush"),Visibility=Visibility.Collapsed,VerticalAlignment=VerticalAlignment.Center,ToolTip="Manage trial or activate a paid licence"};emptyHeader=new Grid{Margin=new Thickness(10)};int w=450,h=64;Title="SnipQueue";Width=w;Height=h;WindowStyle=WindowStyle.None;ResizeMode=ResizeMode.NoResize;Topmost=true;ShowInTaskbar=false;UiTheme.Apply(this);AllowsTransparency=true;Background=System.Windows.Media.Brushes.Transparent;
+        emptyTrial=new Button{Name="TrialCounter",FontSize=11,Padding=new Thickness(2,0,2,0),Margin=new Thickness(0),Foreground=UiTheme.Brush("MutedBrush"),Visibility=Visibility.Collapsed,VerticalAlignment=VerticalAlignment.Center,ToolTip="Manage trial or activate a paid licence"};emptyHeader=new Grid{Margin=new Thickness(10)};Title="SnipQueue";Width=450;Height=64;WindowStyle=WindowStyle.None;ResizeMode=ResizeMode.NoResize;Topmost=true;ShowInTaskbar=false;UiTheme.Apply(this);AllowsTransparency=true;Background=System.Windows.Media.Brushes.Transparent;
         row=new StackPanel{Orientation=Orientation.Horizontal,Margin=new Thickness(10)};
         StackPanel counter=new StackPanel{VerticalAlignment=VerticalAlignment.Center};counter.Children.Add(count);counter.Children.Add(trialCounter);row.Children.Add(counter);
         trialCounter.Click+=(_,_)=>ManageLicenseRequested?.Invoke();
@@ -47,7 +47,7 @@ internal sealed class CaptureToolbar:Window
         emptyHeader.Children.Add(new TextBlock{Text="SnipQueue · 0 snips",Foreground=count.Foreground,Margin=new Thickness(12,0,0,0),HorizontalAlignment=System.Windows.HorizontalAlignment.Left,VerticalAlignment=VerticalAlignment.Center});
         emptyHeader.Children.Add(new TextBlock{Text="Esc to close",Foreground=UiTheme.Brush("MutedBrush"),HorizontalAlignment=System.Windows.HorizontalAlignment.Center,VerticalAlignment=VerticalAlignment.Center});
         StackPanel emptyButtons=new StackPanel{Orientation=Orientation.Horizontal,HorizontalAlignment=System.Windows.HorizontalAlignment.Right,VerticalAlignment=VerticalAlignment.Center};emptyTrial.Click+=(_,_)=>ManageLicenseRequested?.Invoke();emptyButtons.Children.Add(emptyTrial);Button emptySettings=MakeButton("\uE713",()=>SettingsRequested?.Invoke());emptySettings.FontFamily=settings.FontFamily;emptySettings.ToolTip="Settings";AutomationProperties.SetName(emptySettings,"Settings");emptyButtons.Children.Add(emptySettings);emptyHeader.Children.Add(emptyButtons);
-        Border f=new Border{Child=row,Background=UiTheme.Brush("SurfaceBrush"),BorderBrush=UiTheme.Brush("BorderBrush"),BorderThickness=new Thickness(1),CornerRadius=UiTheme.Radius("ToolbarRadius")};frame=f;Content=f;
+        frame=new Border{Child=row,Background=UiTheme.Brush("SurfaceBrush"),BorderBrush=UiTheme.Brush("BorderBrush"),BorderThickness=new Thickness(1),CornerRadius=UiTheme.Radius("ToolbarRadius")};Content=frame;
         UpdateCount(0);
     }
 
@@ -74,7 +74,7 @@ internal sealed class CaptureToolbar:Window
     {
         anchorMonitor=monitor;
         var handle=new WindowInteropHelper(this).EnsureHandle();
-        NativeMethods.SetWindowPos(handle,new IntPtr(-1),monitor.Left,monitor.Top,0,0,0x0011u);
+        NativeMethods.SetWindowPos(handle,new IntPtr(-1),monitor.Left,monitor.Top,0,0,NativeMethods.SwpNoSize|NativeMethods.SwpNoActivate);
         Show();
         PositionAt(monitor);
         Activate();
