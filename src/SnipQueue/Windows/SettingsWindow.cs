@@ -44,7 +44,7 @@ internal sealed class SettingsWindow:Window
         prefix=new TextBox{Text=options.Prefix,Padding=new Thickness(4)};p.Children.Add(prefix);
         example=Note(null);outputMessage=Note(null);p.Children.Add(example);p.Children.Add(outputMessage);
         fileType.SelectionChanged+=(_,_)=>SaveOutput();scale.SelectionChanged+=(_,_)=>SaveOutput();format.SelectionChanged+=(_,_)=>SaveOutput();
-        prefix.LostFocus+=(_,_)=>SaveOutput();Closing+=(_,_)=>SaveOutput();
+        prefix.LostFocus+=(_,_)=>SaveOutput();Closing+=(_,_)=>{if(prefix.Text!=options.Prefix)SaveOutput();};
         ShowOutput();
 
         p.Children.Add(Heading("Start with Windows"));
